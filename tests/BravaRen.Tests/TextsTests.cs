@@ -1,0 +1,26 @@
+using System.Globalization;
+using System.Linq;
+using Xunit;
+
+namespace BravaRen
+{
+    public class TextsTests
+    {
+        [Fact]
+        public void RussianForARussianUiEnglishForEveryOther()
+        {
+            var ru = Texts.For(new CultureInfo("ru-RU"));
+            var en = Texts.For(new CultureInfo("de-DE"));
+
+            Assert.Equal("Установить", ru.Install);
+            Assert.Equal("Install", en.Install);
+            Assert.Same(en, Texts.For(CultureInfo.InvariantCulture));
+
+            foreach (var texts in new[] { ru, en })
+            {
+                Assert.All(typeof(Texts).GetProperties(), p => Assert.False(string.IsNullOrEmpty((string)p.GetValue(texts)), p.Name));
+                Assert.Contains("D:", texts.DiskSub("D"));
+            }
+        }
+    }
+}
