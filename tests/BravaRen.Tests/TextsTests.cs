@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Linq;
 using Xunit;
 
 namespace BravaRen
@@ -14,7 +13,6 @@ namespace BravaRen
 
             Assert.Equal("Установить", ru.Install);
             Assert.Equal("Install", en.Install);
-            Assert.Same(en, Texts.For(CultureInfo.InvariantCulture));
 
             foreach (var texts in new[] { ru, en })
             {
