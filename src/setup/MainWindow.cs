@@ -102,7 +102,7 @@ namespace BravaRen
             // The window stays open while the install runs, except in a shot.
             Closing += (_, e) =>
             {
-                if (_stage == Stage.Installing && !_shot) e.Cancel = true;
+                if (_stage == Stage.Installing && !_finished && !_shot) e.Cancel = true;
             };
             Closed += (_, _) => _engine.Cleanup();
 
