@@ -77,12 +77,12 @@ namespace BravaRen
                 return value == "1" ? true : value == "0" ? false : default(bool?);
             }
 
-            bool? dark = args.Contains("--light") ? true : args.Contains("--dark") ? false : default(bool?);
+            bool? light = args.Contains("--light") ? true : args.Contains("--dark") ? false : default(bool?);
 
             var progress = double.Parse(Arg("--progress", "0.42"), CultureInfo.InvariantCulture);
             var scale = double.Parse(Arg("--scale", "2"), CultureInfo.InvariantCulture);
 
-            var window = new MainWindow(dark, false)
+            var window = new MainWindow(light, false)
             {
                 WindowStartupLocation = WindowStartupLocation.Manual,
                 Left = -20000,
