@@ -71,7 +71,7 @@ namespace BravaRen
                 return i >= 0 && i + 1 < args.Length ? args[i + 1] : fallback;
             }
 
-            bool? IntArg(string name)
+            bool? BoolArg(string name)
             {
                 var value = Arg(name, "");
                 return value == "1" ? true : value == "0" ? false : default(bool?);
@@ -99,8 +99,8 @@ namespace BravaRen
                     Arg("--existing", "none"),
                     Arg("--reason", "generic"),
                     Arg("--desktop", "1") == "1",
-                    IntArg("--desktop-box"),
-                    IntArg("--autostart-box"));
+                    BoolArg("--desktop-box"),
+                    BoolArg("--autostart-box"));
 
                 window.UpdateLayout();
                 var surface = window.Root;
