@@ -212,8 +212,8 @@ namespace BravaRen
         {
             try
             {
-                using (var base64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
-                using (var key = base64.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + AppId + "_is1"))
+                using (var machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+                using (var key = machine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + AppId + "_is1"))
                 {
                     if (key == null) return (null, null);
                     Version.TryParse(key.GetValue("DisplayVersion") as string, out var v);
