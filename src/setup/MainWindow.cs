@@ -78,7 +78,7 @@ namespace BravaRen
                 Frame.BorderThickness = new Thickness(1);
 
             // Tell a fresh install from an update or a reinstall.
-            var found = Engine.Installed().Item1;
+            var found = Engine.Installed().Installed;
             _existing = found is null ? Existing.No
                 : found < Engine.Version ? Existing.Older : Existing.Same;
 
