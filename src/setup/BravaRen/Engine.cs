@@ -44,7 +44,7 @@ namespace BravaRen
         {
             if (_extract == null && Embedded)
             {
-                _extract = Task.Run(new Func<string>(Extract));
+                _extract = Task.Run(Extract);
             }
         }
 
